@@ -21,7 +21,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 	/// Adds HTML-annotated text translation and document translation, either direct or as a polled
 	/// background job, on top of the base service's client and request helpers.
 	/// </summary>
-	public class TranslationAPIServiceEx : TranslationAPIService
+	public class TranslationAPIServiceEx : TranslationAPIService, ITranslationAPIEx
 	{
 		/// <summary>
 		/// One shared instance is returned for empty input and for same-language requests, so
@@ -33,6 +33,35 @@ namespace FENRAVO.TranslationAPI.Multipart
 		public TranslationAPIServiceEx(ServerSettings serverSettings)
 			: base(serverSettings)
 		{
+		}
+		#endregion
+
+		#region ITranslationAPIEx
+		/// <summary>
+		/// Files are translated both directly and as a background job.
+		/// </summary>
+		public bool? CanTranslateFileAsync => true;
+
+		public string[] DefaultFileTranslationOptions { get; set; }
+
+		/// <summary>
+		/// Translates with the service's TranslationOptions.
+		/// </summary>
+		public Task<TranslationWithHtmlAnnotatedResult> TranslateWithHtmlAnnotationsAsync(string sourceText, CancellationToken ct)
+		{
+			return TranslateWithHtmlAnnotationsAsync(TranslationOptions, sourceText, ct);
+		}
+
+		/// <summary>
+		/// Translates with the service's TranslationOptions, as a background job when shouldBeAsync;
+		/// null options take DefaultFileTranslationOptions.
+		/// </summary>
+		public Task<FileTranslationResult> TranslateFileAsync(Stream inputStream, string format, CancellationToken ct, bool shouldBeAsync = false, IProgress<AsyncFileTranslationProgression> progressionMonitor = null, int statusRefreshPeriodicity = 1000, string[] options = null)
+		{
+			options = options ?? DefaultFileTranslationOptions;
+			if (shouldBeAsync)
+				return TranslateFileAsyncroniouslyAsync(TranslationOptions, inputStream, format, ct, progressionMonitor, statusRefreshPeriodicity, options);
+			return TranslateFileAsync(TranslationOptions, inputStream, format, ct, options);
 		}
 		#endregion
 
