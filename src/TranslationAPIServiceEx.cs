@@ -75,8 +75,8 @@ namespace FENRAVO.TranslationAPI.Multipart
 
 		/// <summary>
 		/// Rewrites a header such as multipart/mixed; boundary="abc"; into a content type with
-		/// boundary=abc. The pattern needs the trailing semicolon, so any other form is left
-		/// unchanged.
+		/// boundary=abc, which HttpClient can parse. The pattern needs the trailing semicolon, so
+		/// any other form is left unchanged.
 		/// </summary>
 		void FixContentTypeHeaderMultipartMixed(HttpResponseMessage response)
 		{
@@ -162,6 +162,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 		{
 			var response = await Client.SendAsync(request, ct)
 									   .ConfigureAwait(false);
+			FixContentTypeHeaderMultipartMixed(response);
 
 
 			if (response.IsSuccessStatusCode && response.Content.IsMimeMultipartContent("mixed"))
@@ -350,6 +351,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 		{
 			var response = await Client.SendAsync(request, ct)
 									   .ConfigureAwait(false);
+			FixContentTypeHeaderMultipartMixed(response);
 
 			if (response.IsSuccessStatusCode)
 			{

@@ -23,11 +23,9 @@ namespace FENRAVO.TranslationAPI.Multipart
             try
             {
                 var startTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                // The epoch is shifted to local time before adding, so the result has
-                // DateTimeKind.Local; 0 gives local midnight of 1970-01-01 as seen in this time
-                // zone.
-                var local = startTime.ToLocalTime();
-                dateTime = local.AddMilliseconds(self);
+                // The milliseconds are added in UTC, then shifted to local time, so the result has
+                // DateTimeKind.Local with the offset in force on that date.
+                dateTime = startTime.AddMilliseconds(self).ToLocalTime();
             }
             catch (Exception)
             {
@@ -50,10 +48,10 @@ namespace FENRAVO.TranslationAPI.Multipart
             {
                 return 0;
             }
-            // This epoch has DateTimeKind.Unspecified and subtraction ignores Kind, so a local
-            // DateTime is measured against local midnight, matching FromUnixTime.
-            var date = new DateTime(1970, 1, 1);
-            var difference = self - date;
+            // Subtraction ignores Kind, so the time is taken to UTC and measured against the UTC
+            // epoch, matching FromUnixTime in every time zone.
+            var date = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            var difference = self.ToUniversalTime() - date;
 
             if (difference.TotalSeconds < 0)
             {
