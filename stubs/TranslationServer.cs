@@ -90,12 +90,11 @@ namespace TranslationServerStub
                     return;
                 }
 
-                var error = UnsupportedLanguage(query);
+                string error;
                 switch (request.HttpMethod + " " + path)
                 {
                     case "POST translate":
-                        if (error == null && !IsReadable(query["format"]))
-                            error = UnreadableFormat(query["format"]);
+                        error = UnsupportedLanguage(query) ?? UnreadableFormat(query["format"]);
                         if (error != null)
                             WriteError(response, 400, error);
                         else
@@ -103,6 +102,7 @@ namespace TranslationServerStub
                         break;
 
                     case "POST translation/file/translate":
+                        error = UnsupportedLanguage(query);
                         if (error != null)
                         {
                             WriteError(response, 400, error);
@@ -154,14 +154,12 @@ namespace TranslationServerStub
             return null;
         }
 
-        private static bool IsReadable(string format)
-        {
-            return format == "html" || format == "text";
-        }
-
+        /// <summary>
+        /// Null for the formats the stand-in reads, html and text; else the error that says so.
+        /// </summary>
         private static string UnreadableFormat(string format)
         {
-            return $"The format '{format}' can't be read; html and text can.";
+            return format == "html" || format == "text" ? null : $"The format '{format}' can't be read; html and text can.";
         }
 
         /// <summary>
@@ -176,9 +174,8 @@ namespace TranslationServerStub
                     job.Status = "import";
                     break;
                 case "import":
-                    job.Status = IsReadable(job.Query["format"]) ? "started" : "error";
-                    if (job.Status == "error")
-                        job.Description = UnreadableFormat(job.Query["format"]);
+                    job.Description = UnreadableFormat(job.Query["format"]);
+                    job.Status = job.Description == null ? "started" : "error";
                     break;
                 case "started":
                     if (job.FinishedSteps < job.TotalSteps)

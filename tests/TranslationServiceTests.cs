@@ -109,7 +109,7 @@ namespace FENRAVO.TranslationAPI.Multipart.Tests
             Assert.Equal("de", result.DetectedLanguage);
 
             var input = Document("same");
-            var same = await Service("fr", "fr").TranslateFileAsync(new TranslationOptions { SourceLanguage = "fr", TargetLanguage = "fr" }, input, "text", CancellationToken.None);
+            var same = await service.TranslateFileAsync(new TranslationOptions { SourceLanguage = "fr", TargetLanguage = "fr" }, input, "text", CancellationToken.None);
             Assert.Same(input, same.OutputStream);
         }
 
