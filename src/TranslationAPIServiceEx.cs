@@ -273,14 +273,15 @@ namespace FENRAVO.TranslationAPI.Multipart
 		}
 
 		/// <summary>
-		/// Returns null when the part is not named detectedLanguage. Read errors are logged and
-		/// swallowed so the translation can still be returned.
+		/// Returns null when the part is named other than detectedLanguage; a part with no name is
+		/// read by its position. Read errors are logged and swallowed so the translation can still
+		/// be returned.
 		/// </summary>
 		private static async Task<LanguageDetection> ReadDetectedLanguageAsync(HttpContent content)
 		{
 			LanguageDetection detectedLanguage = null;
 
-			if (string.Equals(GetHeadersPartName(content), "detectedLanguage"))
+			if (string.Equals(GetHeadersPartName(content) ?? "detectedLanguage", "detectedLanguage"))
 			{
 				try
 				{
@@ -296,12 +297,13 @@ namespace FENRAVO.TranslationAPI.Multipart
 		}
 
 		/// <summary>
-		/// Returns null unless the part is named output.
+		/// Returns null when the part is named other than output; a part with no name is read by its
+		/// position.
 		/// </summary>
 		private static async Task<FileTranslationResult> ReadOutputStreamAsync(HttpContent content)
 		{
 			FileTranslationResult fileTranslationResult = null;
-			if (string.Equals(GetHeadersPartName(content), "output"))
+			if (string.Equals(GetHeadersPartName(content) ?? "output", "output"))
 			{
 				var outStream = await content.ReadAsStreamAsync()
 											 .ConfigureAwait(false);

@@ -19,6 +19,12 @@ namespace TranslationServerStub
         private string mBasePath;
 
         /// <summary>
+        /// Whether each part of a multipart answer carries its part-name header; without it the
+        /// parts are read by position.
+        /// </summary>
+        public bool NamesParts = true;
+
+        /// <summary>
         /// A document translated in the background, moved on one stage by each status poll.
         /// </summary>
         private class Job
@@ -213,7 +219,7 @@ namespace TranslationServerStub
         /// The multipart answer of a translation: the detected language when the source is auto, the
         /// source when asked for, and the output.
         /// </summary>
-        private static void WriteTranslation(HttpListenerResponse response, NameValueCollection query, string document)
+        private void WriteTranslation(HttpListenerResponse response, NameValueCollection query, string document)
         {
             var html = query["format"] == "html";
             var type = html ? "text/html; charset=utf-8" : "text/plain; charset=utf-8";
@@ -230,7 +236,7 @@ namespace TranslationServerStub
             var boundary = Guid.NewGuid().ToString("N");
             var body = new StringBuilder();
             foreach (var part in parts)
-                body.Append($"--{boundary}\r\nContent-Type: {part.Type}\r\npart-name: {part.Name}\r\n\r\n{part.Body}\r\n");
+                body.Append($"--{boundary}\r\nContent-Type: {part.Type}\r\n{(NamesParts ? $"part-name: {part.Name}\r\n" : "")}\r\n{part.Body}\r\n");
             body.Append($"--{boundary}--\r\n");
             Write(response, 200, $"multipart/mixed; boundary=\"{boundary}\";", body.ToString());
         }

@@ -21,7 +21,7 @@ namespace FENRAVO.TranslationAPI.Multipart.Tests
     public sealed class ServerFixture : IDisposable
     {
         public readonly string Address;
-        private readonly TranslationServer mServer = new TranslationServer();
+        public readonly TranslationServer Server = new TranslationServer();
 
         public ServerFixture()
         {
@@ -29,12 +29,12 @@ namespace FENRAVO.TranslationAPI.Multipart.Tests
             probe.Start();
             Address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
             probe.Stop();
-            mServer.Start(Address);
+            Server.Start(Address);
         }
 
         public void Dispose()
         {
-            mServer.Stop();
+            Server.Stop();
         }
     }
 
@@ -107,6 +107,20 @@ namespace FENRAVO.TranslationAPI.Multipart.Tests
 
             Assert.Equal("DAS IST NICHT GUT\nUND DIE KATZE", Read(result));
             Assert.Equal("de", result.DetectedLanguage);
+
+            // Parts without a part-name header are read by position: the detected language, then
+            // the document.
+            mServer.Server.NamesParts = false;
+            try
+            {
+                var positional = await service.TranslateFileAsync(service.TranslationOptions, Document("das ist nicht gut"), "text", CancellationToken.None);
+                Assert.Equal("DAS IST NICHT GUT", Read(positional));
+                Assert.Equal("de", positional.DetectedLanguage);
+            }
+            finally
+            {
+                mServer.Server.NamesParts = true;
+            }
 
             var input = Document("same");
             var same = await service.TranslateFileAsync(new TranslationOptions { SourceLanguage = "fr", TargetLanguage = "fr" }, input, "text", CancellationToken.None);
