@@ -139,10 +139,10 @@ namespace FENRAVO.TranslationAPI.Multipart
 						return res;
 					}
 				}
-				catch (TaskCanceledException tce)
+				catch (TaskCanceledException tce) when (ct.IsCancellationRequested)
 				{
-					// Cancellation ends in a null result rather than an exception, so callers must
-					// check for null.
+					// The caller's cancellation ends in a null result rather than an exception, so
+					// callers must check for null; a client timeout is thrown.
 					return null;
 				}
 				catch (Exception ex)
