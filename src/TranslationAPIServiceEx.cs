@@ -135,8 +135,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 					{
 						// A detectedLanguage part is expected only when the source is exactly
 						// "auto", not when it is null or another value.
-						var res = await InternalTranslateWithHtmlAnnotationsAsync(request, string.Equals(translationOptions.SourceLanguage, "auto"), ct).ConfigureAwait(false);
-						return res;
+						return await InternalTranslateWithHtmlAnnotationsAsync(request, string.Equals(translationOptions.SourceLanguage, "auto"), ct).ConfigureAwait(false);
 					}
 				}
 				catch (TaskCanceledException tce) when (ct.IsCancellationRequested)
@@ -245,9 +244,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 
 			// Reached for non-success, non-multipart or incomplete responses. The extracted
 			// exception is always thrown.
-			var res1 = await APIServiceBase.TryToExtractInfoFromErrorResponse(response)
-										  .ConfigureAwait(false);
-			throw res1;
+			throw await APIServiceBase.TryToExtractInfoFromErrorResponse(response).ConfigureAwait(false);
 		}
 
 		static string GetHeadersPartName(HttpContent content)
@@ -339,8 +336,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 				// tells the server how to treat the body.
 				using (var request = CreateRequestMessage("translate", HttpMethod.Post, new StreamContent(inputStream), $"&{query}"))
 				{
-					var result = await InternalFileTranslationResult(request, ct);
-					return result;
+					return await InternalFileTranslationResult(request, ct);
 				}
 			}, ct);
 		}
@@ -414,9 +410,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 				}
 			}
 
-			var res1 = await APIServiceBase.TryToExtractInfoFromErrorResponse(response)
-										  .ConfigureAwait(false);
-			throw res1;
+			throw await APIServiceBase.TryToExtractInfoFromErrorResponse(response).ConfigureAwait(false);
 		}
 
 		#region TranslateFile 
@@ -507,9 +501,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 					}
 				}
 
-				var res1 = await APIServiceBase.TryToExtractInfoFromErrorResponse(response)
-											  .ConfigureAwait(false);
-				throw res1;
+				throw await APIServiceBase.TryToExtractInfoFromErrorResponse(response).ConfigureAwait(false);
 			}
 		}
 
@@ -601,14 +593,12 @@ namespace FENRAVO.TranslationAPI.Multipart
 
 			using (var request = new HttpRequestMessage(HttpMethod.Get, url))
 			{
-				var result = await InternalFileTranslationResult(request, ct).ConfigureAwait(false);
-				return result;
+				return await InternalFileTranslationResult(request, ct).ConfigureAwait(false);
 			}
 		}
 
 		async Task<FileTranslationResult> TranslateFileResultWithRetryAsync(string requestId, int minimalDelay, IProgress<AsyncFileTranslationProgression> progressionMonitor, CancellationToken cancellationToken)
 		{
-			FileTranslationResult result;
 			// Retries only retryable API errors and network failures, and other errors propagate.
 			// It returns null only if cancellation was already requested before an attempt.
 			while (!cancellationToken.IsCancellationRequested)
@@ -618,8 +608,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 				AsyncFileTranslationProgression progression;
 				try
 				{
-					result = await TranslateFileResultAsync(requestId, cancellationToken);
-					return result;
+					return await TranslateFileResultAsync(requestId, cancellationToken);
 				}
 				catch (APIException exRetryable) when (exRetryable.IsRetryable)
 				{
@@ -660,9 +649,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 				// returning null.
 				await Task.Delay(retryDelay, cancellationToken);
 			}
-			result = null;
-
-			return result;
+			return null;
 		}
 
 		/// <summary>
