@@ -138,15 +138,11 @@ namespace FENRAVO.TranslationAPI.Multipart
 						return await InternalTranslateWithHtmlAnnotationsAsync(request, string.Equals(translationOptions.SourceLanguage, "auto"), ct).ConfigureAwait(false);
 					}
 				}
-				catch (TaskCanceledException tce) when (ct.IsCancellationRequested)
+				catch (TaskCanceledException) when (ct.IsCancellationRequested)
 				{
 					// The caller's cancellation ends in a null result rather than an exception, so
 					// callers must check for null; a client timeout is thrown.
 					return null;
-				}
-				catch (Exception ex)
-				{
-					throw;
 				}
 
 			}, ct);
@@ -551,10 +547,6 @@ namespace FENRAVO.TranslationAPI.Multipart
 							ErrorDescription = httpRequestEx.GetInnerMostSignificantMessage()
 						};
 				}
-				catch (Exception ex)
-				{
-					throw;
-				}
 			}
 
 			if (progression != null)
@@ -736,7 +728,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 						 */
 						return await TranslateFileResultWithRetryAsync(requestId, 1000, progressionMonitor, ct);
 					}
-					catch (OperationCanceledException ocex)
+					catch (OperationCanceledException)
 					{
 						// The caller's token is already cancelled, so the server-side cancel gets
 						// its own five-second token. The cancellation is then rethrown.
