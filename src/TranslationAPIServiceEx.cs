@@ -167,7 +167,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 
 				string translation;
 				string translationWithHtmlAnnotations;
-				LanguageDetection dl = null;
+				LanguageDetection detectedLanguage = null;
 
 				//alternatively we might optionally parse headers "part-name"
 				if (streamProvider.Contents.Count >= 0)
@@ -183,7 +183,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 						var actions = new Dictionary<string, Func<HttpContent, CancellationToken, Task>>()
 										  {
 											  {
-												  "detectedLanguage",async (content, innerCt) =>     dl                    = await APIServiceBase.ReadAsValidJSONWarningErrorAsync<LanguageDetection>(content).ConfigureAwait(false)
+												  "detectedLanguage",async (content, innerCt) =>     detectedLanguage      = await APIServiceBase.ReadAsValidJSONWarningErrorAsync<LanguageDetection>(content).ConfigureAwait(false)
 											  },
 											  {
 												  "source",        async (content, innerCt) =>     translation           = await content.ReadAsStringAsync().ConfigureAwait(false)
@@ -204,7 +204,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 						//1 our api always return detectedLanguage content at index 0
 						if (detectedLanguageExpected)
 						{
-							dl = await ReadDetectedLanguageAsync(streamProvider.Contents[0])
+							detectedLanguage = await ReadDetectedLanguageAsync(streamProvider.Contents[0])
 										.ConfigureAwait(false);
 							startIndex = 1;
 						}
@@ -233,7 +233,7 @@ namespace FENRAVO.TranslationAPI.Multipart
 					// extraction below, even for a success status.
 					if (translation != null && translationWithHtmlAnnotations != null)
 					{
-						return new TranslationWithHtmlAnnotatedResult(translation, translationWithHtmlAnnotations, dl);
+						return new TranslationWithHtmlAnnotatedResult(translation, translationWithHtmlAnnotations, detectedLanguage);
 					}
 				}
 			}
